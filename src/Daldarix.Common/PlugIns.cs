@@ -44,7 +44,7 @@ namespace Daldarix.Common.PlugIns
         // The registered classes that implement the interface.
         public static IEnumerable<PlugInToken> GetLoadedPlugins(Type pluginInterface)
         {
-            return Registered.Where(token => pluginInterface.IsAssignableFrom(token.Type)).ToList();
+            return Registered.Where(token => pluginInterface.IsAssignableFrom(token.Type));
         }
     }
 }

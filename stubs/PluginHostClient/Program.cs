@@ -31,7 +31,7 @@ namespace PluginHostClient
             foreach (var importer in importers)
                 Console.WriteLine("GetAvailableImporters: " + importer.Key + " = " + importer.Value);
 
-            IImporterService service = ChannelFactory<IImporterService>.CreateChannel(RemotePluginConsts.BINDING_IMPORTER, new EndpointAddress(importers.Keys.First()));
+            IImporterService service = Importer(importers.Keys.First());
             string scene = Path.GetFullPath(args[1]);
             try
             {
@@ -76,6 +76,11 @@ namespace PluginHostClient
         public static IAdminService Admin(Process host)
         {
             return ChannelFactory<IAdminService>.CreateChannel(RemotePluginConsts.BINDING_ADMIN, new EndpointAddress("net.pipe://localhost/BSPluginHost" + host.Id + "/AdminService"));
+        }
+
+        public static IImporterService Importer(Uri address)
+        {
+            return ChannelFactory<IImporterService>.CreateChannel(RemotePluginConsts.BINDING_IMPORTER, new EndpointAddress(address));
         }
 
         // Mono's pipe listener may be between two pipes, or not up yet: such a call is tried again.

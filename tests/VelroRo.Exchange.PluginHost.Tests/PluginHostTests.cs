@@ -78,8 +78,7 @@ namespace VelroRo.Exchange.PluginHost.Tests
         public ImporterHost()
         {
             Call(() => Admin(Host).LoadPlugin(PluginHostTests.Plugin));
-            Uri address = Call(() => Admin(Host).GetAvailableImporters()).Keys.Single();
-            Service = ChannelFactory<IImporterService>.CreateChannel(RemotePluginConsts.BINDING_IMPORTER, new EndpointAddress(address));
+            Service = Importer(Call(() => Admin(Host).GetAvailableImporters()).Keys.Single());
         }
 
         public void Dispose()
