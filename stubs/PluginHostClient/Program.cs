@@ -61,8 +61,7 @@ namespace PluginHostClient
                 Console.WriteLine("Import failed: " + exc.Detail.Message);
             }
 
-            Call(() => { admin.ShutdownHost(); return host.WaitForExit(10000); });
-            Console.WriteLine("ShutdownHost: host exited");
+            Show("ShutdownHost", () => { admin.ShutdownHost(); return host.WaitForExit(10000) ? "host exited" : "host still running"; });
             return 0;
         }
 
