@@ -32,7 +32,8 @@ namespace Daldarix.Exchange.PluginHost
                 return false;
                 
             foreach (PlugInToken tok in PlugInStore.GetLoadedPlugins(typeof(ISceneImporter)))
-                ImporterService.CreateAndStartNewService(tok.CreateInstance<ISceneImporter>());
+                if (!ImporterService.Hosts.Any(h => ((ImporterService)h.SingletonInstance).Importer.GetType() == tok.Type))
+                    ImporterService.CreateAndStartNewService(tok.CreateInstance<ISceneImporter>());
 
             return true;
         }

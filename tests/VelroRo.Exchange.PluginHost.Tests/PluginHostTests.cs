@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.Text.RegularExpressions;
 using Daldarix.Common.PlugIns.Remote;
 using Daldarix.Exchange.Exceptions;
 using Daldarix.Exchange.Scene;
@@ -63,8 +64,9 @@ namespace VelroRo.Exchange.PluginHost.Tests
             Process host = StartHost(Parent);
             Assert.False(Call(() => Admin(host).LoadPlugin(Scene)));
             Assert.True(Call(() => Admin(host).LoadPlugin(Plugin)));
+            Assert.True(Call(() => Admin(host).LoadPlugin(Plugin)));
             var importer = Call(() => Admin(host).GetAvailableImporters()).Single();
-            Shutdown(host);
+            Assert.Single(Regex.Matches(Shutdown(host), "Starting Importer Service").Cast<Match>());
             Assert.Equal("net.pipe://localhost/BSPluginHost" + host.Id + "/ImporterServices/SampleImporter", importer.Key.ToString());
             Assert.Equal("Sample scene importer", importer.Value);
         }
