@@ -96,12 +96,12 @@ namespace Daldarix.Exchange.PluginHost
 
         private static void SetLogfileAccordingToParent(Process parent)
         {
-            string senderGuid = "PluginHost." + Process.GetCurrentProcess().Id;
+            string senderId = "PluginHost." + Process.GetCurrentProcess().Id;
             string senderProcessName = parent.ProcessName;
             if (senderProcessName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                 senderProcessName = senderProcessName.Substring(0, senderProcessName.Length - ".exe".Length);
 
-            LogManager.AppNameOverride = senderProcessName + " - " + senderGuid;
+            LogManager.AppNameOverride = senderProcessName + " - " + senderId;
             log = LogManager.GetLogger();
         }
 
