@@ -191,9 +191,9 @@ namespace Daldarix.Exchange.PluginHost
             if (currentNode.InternalData is Guid)
             {
                 Guid key = (Guid)currentNode.InternalData;
-                object o;
-                if (internalDataCache.TryGetValue(key, out o))
-                    currentNode.InternalData = internalDataCache[key];
+                object cachedData;
+                if (internalDataCache.TryGetValue(key, out cachedData))
+                    currentNode.InternalData = cachedData;
                 else
                     Log.Warn("Didn't find cached InternalData for " + currentNode);
             }
